@@ -16,6 +16,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using NHibernateCfg = NHibernate.Cfg;
+using Environment = System.Environment;
 using Timer = System.Timers.Timer;
 
 // Ignore Spelling: Param DB Sql fk
