@@ -51,6 +51,9 @@ namespace Torritix.SupportAssist.Client.DataStore.Tests
         public void OpeningCreatesTheTablesAndChecksThePath()
         {
             Assert.Empty(StoredNames());
+            Save(new TestEntity { Name = "a" });
+            new UnitOfWork<TestMap>(_dbFile).DisposeUnitOfWork();
+            Assert.Equal(new[] { "a" }, StoredNames());
             Assert.Throws<ArgumentNullException>(() => new UnitOfWork<TestMap>(" "));
             Assert.Throws<ArgumentException>(() => new UnitOfWork<TestMap>(Path.Combine(_folder, "test.txt")));
 
@@ -127,6 +130,7 @@ namespace Torritix.SupportAssist.Client.DataStore.Tests
             Assert.True(_unitOfWork.BeginTransaction());
             Entities.Create(new TestEntity { Name = "a" });
             Assert.True(_unitOfWork.RollbackTransaction());
+            Assert.False(_unitOfWork.RollbackTransaction());
 
             Assert.Empty(StoredNames());
         }
