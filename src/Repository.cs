@@ -18,7 +18,8 @@ namespace Torritix.SupportAssist.Client.DataStore
         public dynamic UnitOfWork { get; set; }
 
         /// <summary>
-        /// Represents database session
+        /// Represents database session; each call on it takes the unit of work's lock, as the
+        /// transaction timeout does
         /// </summary>
         /// <exception cref="Exception"></exception>
         protected NHibernate.ISession Session => UnitOfWork.Session;
@@ -42,7 +43,10 @@ namespace Torritix.SupportAssist.Client.DataStore
 
             // Save only schedules the insert; the row is written when the transaction commits, so
             // the 1 returned counts the queued entity, not a written row.
-            this.Session.Save(entity);
+            lock (this.UnitOfWork)
+            {
+                this.Session.Save(entity);
+            }
             return 1;
         }
 
@@ -70,7 +74,10 @@ namespace Torritix.SupportAssist.Client.DataStore
             int recordesProcessed = 0;
             foreach (TEntity entity in entities)
             {
-                this.Session.Save(entity);
+                lock (this.UnitOfWork)
+                {
+                    this.Session.Save(entity);
+                }
                 recordesProcessed++;
             }
 
@@ -93,7 +100,10 @@ namespace Torritix.SupportAssist.Client.DataStore
 
             // ToList runs the query at once, so the rows are read while the session is still open
             // and stay usable after it is disposed.
-            return entities.ToList();
+            lock (this.UnitOfWork)
+            {
+                return entities.ToList();
+            }
         }
 
         /// <summary>
@@ -106,7 +116,10 @@ namespace Torritix.SupportAssist.Client.DataStore
             var entities = this.Session.QueryOver<TEntity>().Where(query);
             // List executes the query now; an expression NHibernate cannot translate to a
             // criterion throws here rather than later.
-            return entities?.List();
+            lock (this.UnitOfWork)
+            {
+                return entities?.List();
+            }
         }
 
         /// <summary>
@@ -123,7 +136,10 @@ namespace Torritix.SupportAssist.Client.DataStore
 
             // Update attaches a detached entity to this session; if another instance with the same
             // identifier is already loaded here, NHibernate throws.
-            this.Session.Update(entity);
+            lock (this.UnitOfWork)
+            {
+                this.Session.Update(entity);
+            }
             return 1;
         }
 
@@ -147,7 +163,10 @@ namespace Torritix.SupportAssist.Client.DataStore
             int recordesProcessed = 0;
             foreach (TEntity entity in entities)
             {
-                this.Session.Update(entity);
+                lock (this.UnitOfWork)
+                {
+                    this.Session.Update(entity);
+                }
                 recordesProcessed++;
             }
 
@@ -168,7 +187,10 @@ namespace Torritix.SupportAssist.Client.DataStore
 
             // SaveOrUpdate picks insert or update from the entity's identifier and mapping, so the
             // return value of 1 does not say which one happened.
-            this.Session.SaveOrUpdate(entity);
+            lock (this.UnitOfWork)
+            {
+                this.Session.SaveOrUpdate(entity);
+            }
             return 1;
         }
 
@@ -185,7 +207,10 @@ namespace Torritix.SupportAssist.Client.DataStore
             }
 
             // The delete is only scheduled; it reaches the database on commit.
-            this.Session.Delete(entity);
+            lock (this.UnitOfWork)
+            {
+                this.Session.Delete(entity);
+            }
             return 1;
         }
 
@@ -212,7 +237,10 @@ namespace Torritix.SupportAssist.Client.DataStore
             {
                 // Deletes are queued in the session; with FlushMode.Commit nothing reaches the
                 // file until CommitTransaction.
-                this.Session.Delete(entity);
+                lock (this.UnitOfWork)
+                {
+                    this.Session.Delete(entity);
+                }
                 recordesProcessed++;
             }
 

@@ -221,8 +221,8 @@ namespace Torritix.SupportAssist.Client.DataStore
         {
             try
             {
-                // The lock is held from here until commit, rollback, the timeout or dispose, so
-                // only one transaction runs at a time and a second caller blocks.
+                // The lock is held from here until this caller's commit, rollback or dispose, also
+                // after a timeout, so only one transaction runs at a time and a second caller blocks.
                 Monitor.Enter(this.syncRoot);
 
                 // Starts timer to monitor the transaction timeout
@@ -275,11 +275,14 @@ namespace Torritix.SupportAssist.Client.DataStore
                     // Stop transaction timeout timer
                     this.timer?.Stop();
 
-                    // If transaction is not rolled back, when commit is called
-                    if (!_transaction.WasRolledBack)
+                    lock (this)
                     {
-                        this._transaction.Commit();
-                        isCommitted = true;
+                        // If transaction is not rolled back, when commit is called
+                        if (!_transaction.WasRolledBack)
+                        {
+                            this._transaction.Commit();
+                            isCommitted = true;
+                        }
                     }
                 }
             }
@@ -397,7 +400,10 @@ namespace Torritix.SupportAssist.Client.DataStore
                     // The query runs on the current transaction's session; with no open
                     // transaction nothing runs and false is returned.
                     var sQLQuery = this.Session.CreateSQLQuery(sqlQuery);
-                    sQLQuery.ExecuteUpdate();
+                    lock (this)
+                    {
+                        sQLQuery.ExecuteUpdate();
+                    }
                     queryResult = true;
                 }
             }
@@ -431,8 +437,11 @@ namespace Torritix.SupportAssist.Client.DataStore
                     help of a entity model
                     */
                     sQLQuery.SetResultTransformer(new AliasToEntityMapResultTransformer());
-                    List<object> sQLQueryResult = sQLQuery.List<object>().ToList();
-                    return (true, sQLQueryResult);
+                    lock (this)
+                    {
+                        List<object> sQLQueryResult = sQLQuery.List<object>().ToList();
+                        return (true, sQLQueryResult);
+                    }
                 }
                 return (false, null);
             }
@@ -512,10 +521,21 @@ namespace Torritix.SupportAssist.Client.DataStore
         /// <param name="e">Timeout event args.</param>
         private void TransactionTimedOut(object sender, ElapsedEventArgs e)
         {
-            // Rollback the transaction
-            this.timer?.Stop();
-            this.Rollback();
+            // The session is not thread-safe: each use of it takes the unit of work's lock, so the
+            // timeout waits for the owner's current call to end.
+            lock (this)
+            {
+                // Rollback the transaction and close the session, so that later calls of the owner
+                // fail instead of writing outside a transaction
+                this.timer?.Stop();
+                if (this.Rollback())
+                {
+                    this.Session?.Close();
+                }
+            }
 
+            // ExitLock only releases a lock held by the calling thread, so the transaction lock
+            // stays with the owner until its commit or rollback.
             this.ExitLock();
         }
 
@@ -526,12 +546,15 @@ namespace Torritix.SupportAssist.Client.DataStore
         {
             // WasCommitted and IsActive keep a commit and a timeout firing together from rolling
             // back twice.
-            if (this._transaction != null && !this._transaction.WasCommitted && this._transaction.IsActive)
+            lock (this)
             {
-                this._transaction.Rollback();
-                return true;
+                if (this._transaction != null && !this._transaction.WasCommitted && this._transaction.IsActive)
+                {
+                    this._transaction.Rollback();
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         /// <summary>

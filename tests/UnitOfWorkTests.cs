@@ -141,6 +141,7 @@ namespace Torritix.SupportAssist.Client.DataStore.Tests
             Assert.True(_unitOfWork.BeginTransaction());
             Entities.Create(new TestEntity { Name = "a" });
             Thread.Sleep(2500);
+            Assert.False(_unitOfWork.RunSqlQuery("insert into TestEntity (Name) values ('b')"));
             Assert.False(_unitOfWork.CommitTransaction());
 
             Assert.Empty(StoredNames());
