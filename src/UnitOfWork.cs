@@ -186,7 +186,9 @@ namespace Torritix.SupportAssist.Client.DataStore
 
             try
             {
-                // Rebuilds the factory; the schema is only created if the file is still missing.
+                // Rebuilds the factory, closing the previous one; the schema is only created if the
+                // file is still missing.
+                _sessionFactory?.Close();
                 _sessionFactory = Fluently.Configure()
                      .Database(MsSqliteConfiguration.Standard
                              .ConnectionString(c => c.Is("data source=" + _dbFilePath + ";"))
