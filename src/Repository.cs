@@ -18,8 +18,8 @@ namespace Torritix.SupportAssist.Client.DataStore
         public dynamic UnitOfWork { get; set; }
 
         /// <summary>
-        /// Represents database session; each call on it takes the unit of work's lock, as the
-        /// transaction timeout does
+        /// Represents database session; each call that runs SQL on it takes the unit of work's
+        /// lock, as the transaction timeout does
         /// </summary>
         /// <exception cref="Exception"></exception>
         protected NHibernate.ISession Session => UnitOfWork.Session;

@@ -523,8 +523,8 @@ namespace Torritix.SupportAssist.Client.DataStore
         /// <param name="e">Timeout event args.</param>
         private void TransactionTimedOut(object sender, ElapsedEventArgs e)
         {
-            // The session is not thread-safe: each use of it takes the unit of work's lock, so the
-            // timeout waits for the owner's current call to end.
+            // The session is not thread-safe: each call that runs SQL on it takes the unit of work's
+            // lock, so the timeout waits for the owner's current call to end.
             lock (this)
             {
                 // Rollback the transaction and close the session, so that later calls of the owner
