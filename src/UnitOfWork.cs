@@ -165,12 +165,10 @@ namespace Torritix.SupportAssist.Client.DataStore
             // different namespaces share one entry.
             if (_repositories.TryGetValue(entityTypeName, out dynamic repository))
             {
-                return (IRepository<TEntity>)repository;
+                return repository;
             }
 
-            Type repositoryType = typeof(Repository<>);
-
-            _repositories.Add(entityTypeName, Activator.CreateInstance(repositoryType.MakeGenericType(typeof(TEntity))));
+            _repositories.Add(entityTypeName, Activator.CreateInstance(typeof(Repository<>).MakeGenericType(typeof(TEntity))));
             _repositories[entityTypeName].UnitOfWork = this;
 
             return _repositories[entityTypeName];
@@ -365,7 +363,7 @@ namespace Torritix.SupportAssist.Client.DataStore
 
             if (this.Session != null)
             {
-                this.Session?.Dispose();
+                this.Session.Dispose();
                 this.Session = null;
             }
 
@@ -441,8 +439,7 @@ namespace Torritix.SupportAssist.Client.DataStore
                     sQLQuery.SetResultTransformer(new AliasToEntityMapResultTransformer());
                     lock (this)
                     {
-                        List<object> sQLQueryResult = sQLQuery.List<object>().ToList();
-                        return (true, sQLQueryResult);
+                        return (true, sQLQuery.List<object>().ToList());
                     }
                 }
                 return (false, null);
@@ -476,9 +473,7 @@ namespace Torritix.SupportAssist.Client.DataStore
                 var sqlQueryItem = readResult.Item2.FirstOrDefault();
                 if (sqlQueryItem != null)
                 {
-                    var columnRowCount =
-                    Convert.ToInt32((sqlQueryItem as Hashtable)["ColumnRowCount"]);
-                    return columnRowCount > 0;
+                    return Convert.ToInt32((sqlQueryItem as Hashtable)["ColumnRowCount"]) > 0;
                 }
             }
             return false;
