@@ -4,7 +4,6 @@ using FluentNHibernate.Cfg.Db;
 using FluentNHibernate.Dialects;
 using FluentNHibernate.Driver;
 using NHibernate;
-using NHibernate.Cfg;
 using NHibernate.Tool.hbm2ddl;
 using NHibernate.Transform;
 using System;
@@ -16,7 +15,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using NHibernateCfg = NHibernate.Cfg;
-using Environment = System.Environment;
 using Timer = System.Timers.Timer;
 
 // Ignore Spelling: Param DB Sql fk
